@@ -62,7 +62,7 @@ internal static class MatrixRgb
                 var x=sample/255.0; Double value;
                 if (function==0) value=Math.Pow(x,p[0]);
                 else if (function<=2) value=x>=-p[2]/p[1]?Math.Pow(Math.Max(0,p[1]*x+p[2]),p[0])+(function==2?p[3]:0):(function==2?p[3]:0);
-                else value=x>=p[4]?Math.Pow(Math.Max(0,p[1]*x+p[2]),p[0])+(function==4?p[3]:0):(function==4?p[5]*x+p[6]:p[3]*x);
+                else value=x>=p[4]?Math.Pow(Math.Max(0,p[1]*x+p[2]),p[0])+(function==4?p[5]:0):(function==4?p[3]*x+p[6]:p[3]*x);
                 curve[sample]=value;
             }
         }
