@@ -442,7 +442,11 @@ namespace MideRio {
         }
 
         private void WaitForParentAndApplicationExit() {
-            if (_parentProcess == null || !_parentProcess.WaitForExit(_manifest.parent.exitTimeoutMs)) {
+            DateTime parentDeadline = DateTime.UtcNow.AddMilliseconds(_manifest.parent.exitTimeoutMs);
+            while (_parentProcess != null && !_parentProcess.HasExited && DateTime.UtcNow < parentDeadline) {
+                Thread.Sleep(200);
+            }
+            if (_parentProcess == null || !_parentProcess.HasExited) {
                 throw new HelperFailure("UPDATE_PARENT_EXIT_TIMEOUT");
             }
             _parentProcess.Dispose();
