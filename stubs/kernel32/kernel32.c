@@ -3,6 +3,9 @@
  * Mono on Linux (load with LD_PRELOAD=/abs/path/libkernel32.so; see README).
  * Not Windows: process handles name a pid, file handles are file descriptors, and drive X: is the
  * folder named by the environment variable KERNEL32_DRIVE_X.
+ * Mono releases the SafeFileHandles that CreateFileW and OpenFileById return through its own handle
+ * table, which never holds these descriptors: that release fails quietly, touches nothing of Mono's,
+ * and the descriptors close when the process exits.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
