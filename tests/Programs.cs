@@ -106,13 +106,11 @@ namespace MideRio.Tests
         public static List<KeyValuePair<int, string[]>> CommandLines()
         {
             var lines = new List<KeyValuePair<int, string[]>>();
-            foreach (var directory in Directory.GetDirectories("/proc"))
+            foreach (var pid in Pids())
             {
-                int pid;
-                if (!int.TryParse(Path.GetFileName(directory), out pid)) continue;
                 try
                 {
-                    var arguments = File.ReadAllText(Path.Combine(directory, "cmdline")).TrimEnd('\0').Split('\0');
+                    var arguments = File.ReadAllText("/proc/" + pid + "/cmdline").TrimEnd('\0').Split('\0');
                     if (arguments.Length > 1) lines.Add(new KeyValuePair<int, string[]>(pid, arguments));
                 }
                 catch (IOException)
@@ -131,19 +129,26 @@ namespace MideRio.Tests
                 if (line.Key != self && string.Join(" ", line.Value).Contains(folder)) Kill(line.Key);
             }
             int status;
-            foreach (var directory in Directory.GetDirectories("/proc"))
+            foreach (var pid in Pids())
             {
-                int pid;
-                if (!int.TryParse(Path.GetFileName(directory), out pid)) continue;
                 try
                 {
-                    var stat = File.ReadAllText(Path.Combine(directory, "stat"));
+                    var stat = File.ReadAllText("/proc/" + pid + "/stat");
                     var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
                     if (fields[0] == "Z" && fields[1] == self.ToString()) waitpid(pid, out status, 1);
                 }
                 catch (IOException)
                 {
                 }
+            }
+        }
+
+        private static IEnumerable<int> Pids()
+        {
+            foreach (var directory in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (int.TryParse(Path.GetFileName(directory), out pid)) yield return pid;
             }
         }
     }
