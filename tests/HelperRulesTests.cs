@@ -43,6 +43,7 @@ namespace MideRio.Tests
             Assert.That(Validation.IsWithin("/a/bc", "/a/b"), Is.False);
             Assert.That(Validation.IsWithin("/a/b/", "/a/b"), Is.False);
             Assert.That(Validation.IsWithin("/a/b/", "/a/b", true), Is.True);
+            Assert.That(Validation.IsWithin("/a", "/"), Is.True);
         }
 
         [Test]

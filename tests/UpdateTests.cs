@@ -100,6 +100,15 @@ namespace MideRio.Tests
             Assert.That(Programs.Run(Path.Combine(_transaction, "NativeUpdateHelper.exe"),
                 "--manifest \"" + manifest + "\" --manifest-sha256 " + wrongSha, "HOME=" + Path.Combine(_root, "home")), Is.EqualTo(10));
             Assert.That(Snapshot(_transaction), Is.EqualTo(files));
+
+            // The installer's hash in capitals is the same hash: the helper passes it and stops at the client that is gone.
+            var fields = Record("manifest.json");
+            var installer = (Dictionary<string, object>)fields["installer"];
+            installer["sha256"] = ((string)installer["sha256"]).ToUpperInvariant();
+            File.WriteAllText(manifest, Json.Serialize(fields));
+            Assert.That(Programs.Run(Path.Combine(_transaction, "NativeUpdateHelper.exe"), "--manifest \"" + manifest +
+                "\" --manifest-sha256 " + Validation.ComputeSha256(File.ReadAllBytes(manifest)), "HOME=" + Path.Combine(_root, "home")), Is.EqualTo(10));
+            Assert.That(Outcome(), Is.EqualTo("failed_before_backup UPDATE_HELPER_PARENT_INVALID"));
         }
 
         [Test]

@@ -85,7 +85,7 @@ namespace MideRio
             {
                 return allowEqual;
             }
-            return normalizedChild.StartsWith(normalizedRoot + Path.DirectorySeparatorChar,
+            return normalizedChild.StartsWith(normalizedRoot.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                 StringComparison.OrdinalIgnoreCase);
         }
 

@@ -297,7 +297,7 @@ namespace MideRio {
             if (installerInfo.Length != _manifest.installer.sizeBytes ||
                 !Validation.FixedTimeEquals(
                     Validation.ComputeFileSha256(_manifest.installer.path),
-                    _manifest.installer.sha256) ||
+                    _manifest.installer.sha256.ToLowerInvariant()) ||
                 !Validation.HasPortableExecutableHeader(_manifest.installer.path)) {
                 throw new HelperFailure("UPDATE_INSTALLER_INVALID");
             }
