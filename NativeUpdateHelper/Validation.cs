@@ -256,7 +256,7 @@ namespace MideRio
         {
             var builder = new StringBuilder("\"");
             var backslashes = 0;
-            foreach (var ch in String(value))
+            foreach (var ch in NullToEmpty(value))
             {
                 if (ch == '\\') { backslashes++; continue; }
                 builder.Append('\\', ch == '"' ? backslashes * 2 + 1 : backslashes).Append(ch);
@@ -265,6 +265,6 @@ namespace MideRio
             return builder.Append('\\', backslashes * 2).Append('"').ToString();
         }
 
-        private static string String(string value) { return value ?? string.Empty; }
+        private static string NullToEmpty(string value) { return value ?? string.Empty; }
     }
 }
