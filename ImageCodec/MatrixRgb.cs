@@ -81,7 +81,7 @@ internal static class MatrixRgb
                 output.Write(chunk,0,read);
             }
             var bytes=output.ToArray();
-            if (bytes.Length<132 || (Int64)U32(bytes,0)!=bytes.Length || Encoding.ASCII.GetString(bytes,36,4)!="acsp") throw new InvalidDataException();
+            if (bytes.Length<132 || U32(bytes,0)!=bytes.Length || Encoding.ASCII.GetString(bytes,36,4)!="acsp") throw new InvalidDataException();
             return bytes;
         }
     }
@@ -106,8 +106,8 @@ internal static class MatrixRgb
         var det=matrix[0]*(matrix[4]*matrix[8]-matrix[5]*matrix[7])-matrix[1]*(matrix[3]*matrix[8]-matrix[5]*matrix[6])+matrix[2]*(matrix[3]*matrix[7]-matrix[4]*matrix[6]);
         if (Math.Abs(det)<0.00000001) throw new InvalidDataException();
         var r=Trc(profile,"rTRC"); var g=Trc(profile,"gTRC"); var blue=Trc(profile,"bTRC");
-        var formatted=frame.Format==PixelFormats.Bgra32?(BitmapSource)frame:new FormatConvertedBitmap(frame,PixelFormats.Bgra32,null,0);
-        var source=formatted; var width=source.PixelWidth; var height=source.PixelHeight; var stride=checked(width*4);
+        var source=frame.Format==PixelFormats.Bgra32?(BitmapSource)frame:new FormatConvertedBitmap(frame,PixelFormats.Bgra32,null,0);
+        var width=source.PixelWidth; var height=source.PixelHeight; var stride=checked(width*4);
         var rows=Math.Min(height,64); var row=new Byte[checked(stride*rows)]; var output=new Byte[checked(stride*height)];
         for (var y=0; y<height; )
         {
